@@ -892,6 +892,7 @@ namespace SharpProxyService
                         LastDataRecieveTime = DateTime.Now;
                     }
 
+                    ServerData = new byte[1024];
                      ServerSocket.BeginReceive(ServerData, 0, ServerData.Length, SocketFlags.None, new AsyncCallback(ServerSocket_OnDataRead), null);
                 }
                 else
@@ -920,7 +921,7 @@ namespace SharpProxyService
                     #endregion
 
 
-                    Dispose("Null bytes from server");
+                    ClientSocket.BeginSend(ServerData, 0, 0, SocketFlags.None, new AsyncCallback(ClientSocket_FileSend), null);
                 }
             }
             catch
@@ -935,7 +936,7 @@ namespace SharpProxyService
             try
             {
                 FtpSocket.EndConnect(ar);
-                string PATH = CurrentRequest.URL.Split(Convert.ToChar("/"), 4)[3];
+                string PATH = CurrentRequest.URL.Split("/".ToCharArray(), 4)[3];
                 byte[] RETR = Encode.GetBytes("RETR /" + PATH + "\r\n");
 
                 #region PLUGINS
@@ -1047,12 +1048,13 @@ namespace SharpProxyService
                         }
                     }
 
+                    FtpData = new byte[1024];
                     FtpSocket.BeginReceive(FtpData, 0, FtpData.Length, SocketFlags.None, new AsyncCallback(FTPSocket_OnDataRead), null);
                 }
                 else
                 {
                     //Null bytes from server – disconnect
-                    Dispose("FTP has null bytes");
+                    ClientSocket.BeginSend(FtpData, 0, 0, SocketFlags.None, new AsyncCallback(ClientSocket_FileSend), null);
                 }
             }
             catch

@@ -17,12 +17,13 @@ namespace SharpProxyService
 		public static List<SharpProxyPlugin> Plugins = new List<SharpProxyPlugin>();
 		public  static List<SharpProxyInnerService> InnserServices = new List<SharpProxyInnerService>();
 		public static string CWD = "";
+		public const string TheServiceName = "Sybeza's Sharp Proxy Server";
 
 
 
 		public SharpProxyService()
 		{
-			ServiceName = "Sybeza's Sharp Proxy Server";
+			ServiceName = TheServiceName;
 			EventLog.Log = "Application";
 			CanHandlePowerEvent=true;
 			CanHandleSessionChangeEvent=true;
@@ -45,9 +46,7 @@ namespace SharpProxyService
 		protected override void OnStart(string[] args)
 		{
 			base.OnStart(args);
-			string[] tmp = System.Environment.CommandLine.Replace("\"", "").Split(Convert.ToChar(@"\"));
-			for (int i = 0; i < tmp.GetUpperBound(0); i++) CWD += tmp[i] + "\\";
-			CWD = CWD.Substring(0, CWD.Length - 1);
+			CWD = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
 
 			MyConfig = new Config(CWD + @"\proxysettings.ini");
 			MyConfig.LoadOrSetDefaults();
@@ -221,7 +220,7 @@ namespace SharpProxyService
 			{
 				foreach (SharpProxyPlugin plug in Plugins)
 				{
-					try { plug.OnUnPlug(SharpProxyPlugin.UnplugReason.DisableOrWriteConfig); }
+					try { plug.OnUnPlug(SharpProxyPlugin.UnplugReason.ProxyIsShuttingDown); }
 					catch { }
 				}
 			}
@@ -263,7 +262,7 @@ namespace SharpProxyService
 			{
 				foreach (SharpProxyPlugin plug in Plugins)
 				{
-					try { plug.OnUnPlug(SharpProxyPlugin.UnplugReason.DisableOrWriteConfig); }
+					try { plug.OnUnPlug(SharpProxyPlugin.UnplugReason.ProxyIsShuttingDown); }
 					catch { }
 				}
 			}
