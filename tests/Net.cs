@@ -79,7 +79,7 @@ namespace SharpProxyService.Tests
             });
         }
 
-        // An FTP server: answers PASS with PassReply (closing after a 530) and sends File for RETR over the PASV connection; gives the RETR line
+        // An FTP server: answers PASS with PassReply (closing after a 530) and sends File for RETR over the PASV connection; gives the last line read
         public static Task<string> Ftp(TcpListener Listener, string PassReply, string File)
         {
             return Task.Run(() =>
@@ -89,7 +89,7 @@ namespace SharpProxyService.Tests
                 using (StreamReader Lines = new StreamReader(new NetworkStream(S)))
                 {
                     S.Send(Encoding.ASCII.GetBytes("220 Ready\r\n"));
-                    string Line;
+                    string Line, Last = null;
                     while ((Line = Lines.ReadLine()) != null)
                     {
                         string Reply = "500 Unknown\r\n";
@@ -103,9 +103,10 @@ namespace SharpProxyService.Tests
                             Reply = "226 Done\r\n";
                         }
                         S.Send(Encoding.ASCII.GetBytes(Reply));
-                        if (Line.StartsWith("RETR") || Reply.StartsWith("530")) return Line;
+                        Last = Line;
+                        if (Reply.StartsWith("530")) break;
                     }
-                    return null;
+                    return Last;
                 }
             });
         }

@@ -214,5 +214,35 @@ namespace SharpProxyService.Tests
             StartedService.LogHas("Error on loading  from file: ");
             StartedService.LogHas("NotAnAssembly.dll error message: ");
         }
+
+        [Fact]
+        public void PauseHoldsClientsUntilContinue()
+        {
+            TcpListener Origin = Net.Listen();
+            string Request = "GET http://127.0.0.1:" + Net.PortOf(Origin) + "/ HTTP/1.0\r\n\r\n";
+            Task<string> First = Net.Origin(Origin, "HTTP/1.0 200 OK\r\n\r\nfirst");
+            Started.Call("OnPause");
+            using (Socket Waiting = Net.Send(Port, Request))
+            {
+                Assert.False(First.Wait(1000));
+                Started.Call("OnContinue");
+                Assert.Equal("HTTP/1.0 200 OK\r\n\r\nfirst", Net.Read(Waiting));
+            }
+            Net.Origin(Origin, "HTTP/1.0 200 OK\r\n\r\nsecond");
+            Assert.Equal("HTTP/1.0 200 OK\r\n\r\nsecond", Net.Ask(Port, Request));
+        }
+
+        [Fact]
+        public void Stop()
+        {
+            UnplugRecorder Recorder = new UnplugRecorder();
+            lock (SharpProxyService.Plugins) SharpProxyService.Plugins.Add(Recorder);
+            MainWindow TheWindow = Window();
+            Started.Call("OnStop");
+            Assert.Throws<SocketException>(() => Net.Send(Port));
+            Assert.Equal(SharpProxyPlugin.UnplugReason.ProxyIsShuttingDown, Recorder.Reason);
+            Assert.Equal("Started\r\nStopped\r\n", File.ReadAllText(Path.Combine(StartedService.CWD, "ExampleInnerService.log.txt")));
+            Assert.True(StartedService.Soon(() => !TheWindow.Visible));
+        }
     }
 }

@@ -54,13 +54,13 @@ namespace SharpProxyService
 			if(!Directory.Exists(CWD + @"\plugins")) Directory.CreateDirectory(CWD + @"\plugins");
 			if (!Directory.Exists(CWD + @"\logs")) Directory.CreateDirectory(CWD + @"\logs");
 			LoadPlugins();
-			LogWriterThread = new Thread(this.LogWriter);
+			LogWriterThread = new Thread(this.LogWriter) { IsBackground = true };
 			LogWriterThread.Start();
-			DropDisposedThread = new Thread(this.DropDisposed);
+			DropDisposedThread = new Thread(this.DropDisposed) { IsBackground = true };
 			DropDisposedThread.Start();
-			ServerStartThread = new Thread(this.ServerStart);
+			ServerStartThread = new Thread(this.ServerStart) { IsBackground = true };
 			ServerStartThread.Start();
-			DropDisposedThread = new Thread(this.DropDisposed);
+			DropDisposedThread = new Thread(this.DropDisposed) { IsBackground = true };
 			DropDisposedThread.Start();
 			
 			
@@ -125,7 +125,7 @@ namespace SharpProxyService
 				Plug.LoadPluginSettings(CWD);
 			foreach (SharpProxyPlugin Plug in Plugins)
 				Plug.OnPlug(Plugins);
-			MainWindowThread = new Thread(this.MainWindowShow);
+			MainWindowThread = new Thread(this.MainWindowShow) { IsBackground = true };
 			MainWindowThread.Start(); 
 
 			}
@@ -226,7 +226,8 @@ namespace SharpProxyService
 			}
 			try { LogWriterThread.Join(100); }
 			catch { }
-			if (TheMainWindow != null) TheMainWindow.Dispose();
+			try { TheMainWindow.Invoke(new MethodInvoker(TheMainWindow.Close)); }
+			catch { }
 			
 			base.OnStop();
 			GC.Collect();
@@ -288,7 +289,8 @@ namespace SharpProxyService
 			catch { }
 			try
 			{
-				MainWindowThread = new Thread(this.MainWindowShow);
+				MainWindowThread = new Thread(this.MainWindowShow) { IsBackground = true };
+				MainWindowThread.Start();
 			}
 			catch { }
 		}

@@ -16,9 +16,9 @@ namespace SharpProxyService
             process.Account = ServiceAccount.LocalSystem;
             process.Username = null;
             process.Password = null;
-            serviceAdmin.DisplayName = "Dana's Sharp Proxy Server";
+            serviceAdmin.DisplayName = SharpProxyService.TheServiceName;
             serviceAdmin.StartType = ServiceStartMode.Manual;  
-            serviceAdmin.ServiceName = "Dana's Sharp Proxy Server";
+            serviceAdmin.ServiceName = SharpProxyService.TheServiceName;
             Installers.Add(process);
             Installers.Add(serviceAdmin);
             RegistryKey reg = Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Services\" + serviceAdmin.ServiceName, true);
