@@ -140,6 +140,21 @@ namespace SharpProxyService.Tests
         }
 
         [Fact]
+        public void NextRequestOnOneConnectionIsAnswered()
+        {
+            TcpListener Origin = Net.Listen();
+            string Url = "http://127.0.0.1:" + Net.PortOf(Origin);
+            Net.Origin(Origin, "HTTP/1.1 200 OK\r\nContent-Length: 1\r\n\r\na", true);
+            using (Socket Client = Net.Send(Port, "GET " + Url + "/a HTTP/1.1\r\nHost: 127.0.0.1\r\n\r\n"))
+            {
+                Assert.EndsWith("\r\n\r\na", Net.Read(Client, Got => Got.EndsWith("\r\n\r\na")));
+                Net.Origin(Origin, "HTTP/1.1 200 OK\r\nContent-Length: 1\r\n\r\nb", true);
+                Net.More(Client, "GET " + Url + "/b HTTP/1.1\r\nHost: 127.0.0.1\r\n\r\n");
+                Assert.EndsWith("\r\n\r\nb", Net.Read(Client, Got => Got.EndsWith("\r\n\r\nb")));
+            }
+        }
+
+        [Fact]
         public void ConnectTunnelsBothWays()
         {
             TcpListener Origin = Net.Listen();

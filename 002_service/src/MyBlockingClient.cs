@@ -457,6 +457,10 @@ namespace SharpProxyService
                                     }
                                     else
                                     {
+                                        Socket PreviousServerSocket = ServerSocket;
+                                        ServerSocket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+                                        ServerSocket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.KeepAlive, true);
+                                        PreviousServerSocket.Close();
                                         ServerSocket.BeginConnect(CurrentRequest.Host, CurrentRequest.Port, new AsyncCallback(ServerSocket_Connected), null);
                                     }
 
@@ -625,7 +629,7 @@ namespace SharpProxyService
 
                         ServerSocket.BeginSend(BUF, 0, BUF.Length, SocketFlags.None, new AsyncCallback(ServerSocket_OnDataSent), BUF.Length);
                     }
-                    ServerSocket.BeginReceive(ServerData, 0, ServerData.Length, SocketFlags.None, new AsyncCallback(ServerSocket_OnDataRead), null);
+                    ServerSocket.BeginReceive(ServerData, 0, ServerData.Length, SocketFlags.None, new AsyncCallback(ServerSocket_OnDataRead), ServerSocket);
                 }
                 catch
                 {
@@ -669,6 +673,8 @@ namespace SharpProxyService
 
         private void ServerSocket_OnDataRead(IAsyncResult ar)
         {
+            if (ar.AsyncState != ServerSocket)
+                return; // a read on the server socket of a request before the current one
             try
             {
                 var DATA_SEND_SIZE = ServerSocket.EndReceive(ar);
@@ -893,7 +899,7 @@ namespace SharpProxyService
                     }
 
                     ServerData = new byte[1024];
-                     ServerSocket.BeginReceive(ServerData, 0, ServerData.Length, SocketFlags.None, new AsyncCallback(ServerSocket_OnDataRead), null);
+                     ServerSocket.BeginReceive(ServerData, 0, ServerData.Length, SocketFlags.None, new AsyncCallback(ServerSocket_OnDataRead), ServerSocket);
                 }
                 else
                 {
