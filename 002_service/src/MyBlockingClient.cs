@@ -927,7 +927,7 @@ namespace SharpProxyService
                     #endregion
 
 
-                    ClientSocket.BeginSend(ServerData, 0, 0, SocketFlags.None, new AsyncCallback(ClientSocket_FileSend), null);
+                    ClientSocket.BeginSend(ServerData, 0, 0, SocketFlags.None, new AsyncCallback(ClientSocket_FileSend), null); // disposes after what is still being sent to the client
                 }
             }
             catch
@@ -1060,7 +1060,7 @@ namespace SharpProxyService
                 else
                 {
                     //Null bytes from server – disconnect
-                    ClientSocket.BeginSend(FtpData, 0, 0, SocketFlags.None, new AsyncCallback(ClientSocket_FileSend), null);
+                    ClientSocket.BeginSend(FtpData, 0, 0, SocketFlags.None, new AsyncCallback(ClientSocket_FileSend), null); // disposes after what is still being sent to the client
                 }
             }
             catch
