@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Net;
 using System.Net.Sockets;
 using System.IO;
@@ -60,6 +61,8 @@ namespace SharpProxyService.Tests
                 return Read(S);
         }
 
+        static readonly List<Socket> KeptOpen = new List<Socket>();
+
         // An HTTP origin: takes one connection, reads one request with its Content-Length body, answers, and closes unless KeepOpen
         public static Task<string> Origin(TcpListener Listener, string Answer, bool KeepOpen = false)
         {
@@ -75,6 +78,7 @@ namespace SharpProxyService.Tests
                 });
                 S.Send(Encoding.ASCII.GetBytes(Answer));
                 if (!KeepOpen) S.Close();
+                else lock (KeptOpen) KeptOpen.Add(S); // not closed by its finalizer
                 return Request;
             });
         }

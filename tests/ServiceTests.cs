@@ -1,7 +1,9 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
 using System.Threading;
@@ -86,6 +88,15 @@ namespace SharpProxyService.Tests
     {
         public UnplugReason? Reason;
         public override void OnUnPlug(UnplugReason TheReason) { Reason = TheReason; }
+    }
+
+    class SpeedLimiter : ExamplePlugin
+    {
+        public override PluginVoidResult OnNewProxyRequestBuild(ProxyRequest CurrentProxyRequest)
+        {
+            CurrentProxyRequest.CurrentSpeedLimit = 4096;
+            return new PluginVoidResult();
+        }
     }
 
     [TestCaseOrderer("SharpProxyService.Tests.StopLast", "SharpProxyService.Tests")]
@@ -187,6 +198,31 @@ namespace SharpProxyService.Tests
         }
 
         [Fact]
+        public void SpeedLimitSetByPluginSlowsHttpAndFtp()
+        {
+            SpeedLimiter Limiter = new SpeedLimiter();
+            lock (SharpProxyService.Plugins) SharpProxyService.Plugins.Add(Limiter);
+            try
+            {
+                string Body = new string('x', 8192);
+                TcpListener Origin = Net.Listen();
+                Net.Origin(Origin, "HTTP/1.0 200 OK\r\n\r\n" + Body);
+                Stopwatch Clock = Stopwatch.StartNew();
+                Assert.EndsWith(Body, Net.Ask(Port, "GET http://127.0.0.1:" + Net.PortOf(Origin) + "/big HTTP/1.0\r\n\r\n"));
+                Assert.InRange(Clock.ElapsedMilliseconds, 1000, 5000);
+                TcpListener Server = Net.Listen();
+                Net.Ftp(Server, "230 Logged in\r\n", Body);
+                Clock.Restart();
+                Assert.Equal(Body, Net.Ask(Port, "GET ftp://127.0.0.1:" + Net.PortOf(Server) + "/big HTTP/1.0\r\n\r\n"));
+                Assert.InRange(Clock.ElapsedMilliseconds, 1000, 5000);
+            }
+            finally
+            {
+                lock (SharpProxyService.Plugins) SharpProxyService.Plugins.Remove(Limiter);
+            }
+        }
+
+        [Fact]
         public void MainWindowMenusShowSettings()
         {
             MainWindow TheWindow = Window();
@@ -211,8 +247,20 @@ namespace SharpProxyService.Tests
             StartedService.LogHas("Found: Example plugin in ");
             StartedService.LogHas("Loaded with index 2:\r\nExample plugin\r\n");
             TcpListener Blocked = Net.Listen();
-            Assert.Equal("HTTP/1.0 403 Forbidden\r\n\r\n", Net.Ask(Port, "GET http://localhost:" + Net.PortOf(Blocked) + "/secret HTTP/1.0\r\n\r\n"));
+            string Refused = "GET http://localhost:" + Net.PortOf(Blocked) + "/secret HTTP/1.1\r\n\r\n";
+            Assert.Equal("HTTP/1.0 403 Forbidden\r\n\r\n", Net.Ask(Port, Refused));
             StartedService.LogHas("Example plugin: GET http://localhost:");
+            // and as the next request on one connection; the refused host is never connected to
+            TcpListener Origin = Net.Listen();
+            Net.Origin(Origin, "HTTP/1.1 200 OK\r\nContent-Length: 1\r\n\r\na", true);
+            using (Socket Client = Net.Send(Port, "GET http://127.0.0.1:" + Net.PortOf(Origin) + "/a HTTP/1.1\r\n\r\n"))
+            {
+                Assert.EndsWith("\r\n\r\na", Net.Read(Client, Got => Got.EndsWith("\r\n\r\na")));
+                Net.More(Client, Refused);
+                Assert.EndsWith("HTTP/1.0 403 Forbidden\r\n\r\n", Net.Read(Client));
+            }
+            Thread.Sleep(300);
+            Assert.False(Blocked.Pending());
         }
 
         [Fact]
@@ -257,6 +305,15 @@ namespace SharpProxyService.Tests
             Assert.Equal(SharpProxyPlugin.UnplugReason.ProxyIsShuttingDown, Recorder.Reason);
             Assert.Equal("Started\r\nStopped\r\n", File.ReadAllText(Path.Combine(StartedService.CWD, "ExampleInnerService.log.txt")));
             Assert.True(StartedService.Soon(() => !TheWindow.Visible));
+
+            // The listener's start on a port that is taken logs the error and stops the service
+            TcpListener Taken = new TcpListener(IPAddress.Loopback, Port);
+            Taken.Start();
+            Recorder.Reason = null;
+            Started.Call("ServerStart");
+            Taken.Stop();
+            StartedService.LogHas("Error on start System.Net.Sockets.SocketException");
+            Assert.Equal(SharpProxyPlugin.UnplugReason.ProxyIsShuttingDown, Recorder.Reason);
         }
     }
 }

@@ -164,6 +164,8 @@ namespace SharpProxyService
                                 {
                                     var EX = Encode.GetBytes(Sb.ToString());
                                     ClientSocket.BeginSend(EX, 0, EX.Length, SocketFlags.None, new AsyncCallback(ClientSocket_OnDataSent), null);
+                                    if (NeedToDispose)
+                                        return; // refused: no connection to the server; ClientSocket_OnDataSent disposes once the text is sent
                                 }
                                 else if (NeedToDispose)
                                 {
@@ -400,6 +402,8 @@ namespace SharpProxyService
                                         {
                                             var EX = Encode.GetBytes(Sb.ToString());
                                             ClientSocket.BeginSend(EX, 0, EX.Length, SocketFlags.None, new AsyncCallback(ClientSocket_OnDataSent), null);
+                                            if (NeedToDispose)
+                                                return; // refused: no connection to the server; ClientSocket_OnDataSent disposes once the text is sent
                                         }
                                         else if (NeedToDispose)
                                         {
@@ -892,8 +896,8 @@ namespace SharpProxyService
                         int BUFFER_SENDED_TIME2 = (int)(CURRENT_TIME2.TotalSeconds * BytesPerSecond);
                         if (DATA_SEND_SIZE > BUFFER_SENDED_TIME2)
                         {
-                            int ms = Convert.ToInt32((DATA_SEND_SIZE - BUFFER_SENDED_TIME2) / BytesPerSecond);
-                            Thread.Sleep(ms * 1000);
+                            int ms = Convert.ToInt32((DATA_SEND_SIZE - BUFFER_SENDED_TIME2) * 1000 / BytesPerSecond);
+                            Thread.Sleep(ms);
                         }
                         LastDataRecieveTime = DateTime.Now;
                     }
@@ -1047,8 +1051,8 @@ namespace SharpProxyService
                             int BUFFER_SENDED_TIME2 = (int)(CURRENT_TIME2.TotalSeconds * BytesPerSecond);
                             if (DATA_SEND_SIZE > BUFFER_SENDED_TIME2)
                             {
-                                int ms = Convert.ToInt32((DATA_SEND_SIZE - BUFFER_SENDED_TIME2) / BytesPerSecond);
-                                Thread.Sleep(ms * 1000);
+                                int ms = Convert.ToInt32((DATA_SEND_SIZE - BUFFER_SENDED_TIME2) * 1000 / BytesPerSecond);
+                                Thread.Sleep(ms);
                             }
                             LastDataRecieveTime = DateTime.Now;
                         }

@@ -406,8 +406,18 @@ namespace SharpProxyService
 				try { Proxy.Close(); }
 				catch { }
 			Proxy = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
-			Proxy.Bind(new IPEndPoint(MyConfig.IP, MyConfig.Port));
-			Proxy.Listen(10);
+			try
+			{
+				Proxy.Bind(new IPEndPoint(MyConfig.IP, MyConfig.Port));
+				Proxy.Listen(10);
+			}
+			catch (Exception exc)
+			{
+				lock (PLUGINS_LOG)
+					PLUGINS_LOG.Enqueue("Error on start " + exc.ToString() + "\r\n");
+				Stop();
+				return;
+			}
 			while (true)
 			{
 				try
