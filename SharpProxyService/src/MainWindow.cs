@@ -19,8 +19,8 @@ namespace SharpProxyService
 			}));
 			MainMenuStrip.Items.Add(EntriesMenu("Inner services", delegate(ToolStripItemCollection Entries)
 			{
-				lock (SharpProxyService.InnserServices)
-					foreach (SharpProxyInnerService InSerPlug in SharpProxyService.InnserServices)
+				lock (SharpProxyService.InnerServices)
+					foreach (SharpProxyInnerService InSerPlug in SharpProxyService.InnerServices)
 						Entries.Add(InSerPlug.ServiceName, null, delegate { InSerPlug.Show_Setting_For_User_To_Edit(this); });
 			}));
 			Controls.Add(MainMenuStrip);

@@ -15,7 +15,7 @@ namespace SharpProxyService
 	{
 		public static Queue<string> PLUGINS_LOG = new Queue<string>();
 		public static List<SharpProxyPlugin> Plugins = new List<SharpProxyPlugin>();
-		public  static List<SharpProxyInnerService> InnserServices = new List<SharpProxyInnerService>();
+		public  static List<SharpProxyInnerService> InnerServices = new List<SharpProxyInnerService>();
 		public static string CWD = "";
 		public const string TheServiceName = "Sybeza's Sharp Proxy Server";
 
@@ -71,7 +71,7 @@ namespace SharpProxyService
 
 		private void LoadPlugins()
 		{
-			List<SharpProxyPlugin> tmp = new List<SharpProxyPlugin>();
+			List<SharpProxyPlugin> FoundPlugins = new List<SharpProxyPlugin>();
 			foreach (string file in Directory.GetFiles(CWD + @"\plugins", "*.dll"))
 			{
 				try
@@ -83,10 +83,10 @@ namespace SharpProxyService
 						{
 							try
 							{
-								SharpProxyPlugin tmp1 = (SharpProxyPlugin)asm.CreateInstance(ExportedType.ToString());
-								tmp.Add(tmp1);
+								SharpProxyPlugin FoundPlugin = (SharpProxyPlugin)asm.CreateInstance(ExportedType.ToString());
+								FoundPlugins.Add(FoundPlugin);
 								lock (PLUGINS_LOG)
-									PLUGINS_LOG.Enqueue("Found: " + tmp1.PluginName + " in " + file + "\r\n");
+									PLUGINS_LOG.Enqueue("Found: " + FoundPlugin.PluginName + " in " + file + "\r\n");
 							}
 							catch (Exception plugexc)
 							{
@@ -105,21 +105,21 @@ namespace SharpProxyService
 
 			try
 			{
-			string tmp1 = "";
+			string LoadedList = "";
 			for (int i = 0; i < 7; i++)
 			{
-				tmp1 += "Loaded with index " + i.ToString() + ":\r\n";
-				foreach (SharpProxyPlugin Plug in tmp)
+				LoadedList += "Loaded with index " + i.ToString() + ":\r\n";
+				foreach (SharpProxyPlugin Plug in FoundPlugins)
 				{
 					if ((int)Plug.TheType == i)
 					{
 						Plugins.Add(Plug);
-						tmp1 += Plug.PluginName + "\r\n";
+						LoadedList += Plug.PluginName + "\r\n";
 					}
 				}
 			}
 			lock (PLUGINS_LOG)
-				PLUGINS_LOG.Enqueue(tmp1 + "\r\n");
+				PLUGINS_LOG.Enqueue(LoadedList + "\r\n");
 
 			foreach (SharpProxyPlugin Plug in Plugins)
 				Plug.LoadPluginSettings(CWD);
@@ -148,10 +148,10 @@ namespace SharpProxyService
 						{
 							try
 							{
-								SharpProxyInnerService tmp1 = (SharpProxyInnerService)asm.CreateInstance(ExportedType.ToString());
-								lock (InnserServices) InnserServices.Add(tmp1);
+								SharpProxyInnerService FoundService = (SharpProxyInnerService)asm.CreateInstance(ExportedType.ToString());
+								lock (InnerServices) InnerServices.Add(FoundService);
 								lock (PLUGINS_LOG)
-									PLUGINS_LOG.Enqueue("Found service: " + tmp1.ServiceName + " in " + file + "\r\n");
+									PLUGINS_LOG.Enqueue("Found service: " + FoundService.ServiceName + " in " + file + "\r\n");
 							}
 							catch (Exception plugexc)
 							{
@@ -169,8 +169,8 @@ namespace SharpProxyService
 
 				}
 			}
-			lock (InnserServices)
-				foreach (SharpProxyInnerService InSerPlug in InnserServices)
+			lock (InnerServices)
+				foreach (SharpProxyInnerService InSerPlug in InnerServices)
 					InSerPlug.OnStart(CWD);
 		}
 		private  MainWindow TheMainWindow;
@@ -198,14 +198,14 @@ namespace SharpProxyService
 
 		protected override void OnStop()
 		{
-			lock (InnserServices)
+			lock (InnerServices)
 			{
-				foreach (SharpProxyInnerService plug in InnserServices)
+				foreach (SharpProxyInnerService plug in InnerServices)
 				{
 					try { plug.OnStop(); }
 					catch { }
 				}
-				InnserServices.Clear();
+				InnerServices.Clear();
 			}
 
 			try { Proxy.Close(); }
