@@ -183,7 +183,7 @@ namespace SharpProxyService
             URL = FirstLine.Length > 1 ? FirstLine[1] : "";
             Protocol = FirstLine.Length > 2 ? FirstLine[2] : "";
 
-            char[] TheSlash = new char[1];
+            char[] Separator = new char[1];
             if (Method.ToUpper().Equals("CONNECT"))
             {
                 Proto = "http";
@@ -191,11 +191,11 @@ namespace SharpProxyService
             }
             else
             {
-                TheSlash[0] = Convert.ToChar(":");
-                Proto = URL.Split(TheSlash, 2)[0];
+                Separator[0] = Convert.ToChar(":");
+                Proto = URL.Split(Separator, 2)[0];
             }
           
-            TheSlash[0] = Convert.ToChar(" ");
+            Separator[0] = Convert.ToChar(" ");
        for (i = 1; i < Lines.GetUpperBound(0) + 1; i++)
             {
                 if (Lines[i].Length == 0)
@@ -205,7 +205,7 @@ namespace SharpProxyService
                 string[] Headers;
                 
                 
-                Headers = Lines[i].Split(TheSlash, 2);
+                Headers = Lines[i].Split(Separator, 2);
                 string HeaderKey = Headers[0].ToUpper();
                 string HeaderValue = Headers.Length > 1 ? Headers[1] : "";
                 if (HeadersFields.ContainsKey(HeaderKey))
@@ -219,11 +219,11 @@ namespace SharpProxyService
                
 
             }
-            TheSlash[0] = Convert.ToChar("/");
-            string[] _URL_ = URL.Split(TheSlash, 4);
-            if (_URL_.GetUpperBound(0) > 2)
+            Separator[0] = Convert.ToChar("/");
+            string[] URLParts = URL.Split(Separator, 4);
+            if (URLParts.GetUpperBound(0) > 2)
             {
-                FileName = "/" + _URL_[3];
+                FileName = "/" + URLParts[3];
             }
 
             StringBuilder TheString = new StringBuilder(Method + " " + FileName + " " + Protocol + "\r\n");
@@ -248,121 +248,100 @@ namespace SharpProxyService
                 }
             }
 
+            StringBuilder TheStringAfterHeaders = new StringBuilder();
+            for (; i < Lines.GetUpperBound(0); i++)
             {
-                int InitialIndex = i;
+               
+                TheString.Append(Lines[i] + "\r\n");
+                TheStringAfterHeaders.Append(Lines[i] + "\r\n");
+            }
+              
+            if (i <= Lines.GetUpperBound(0))
+            {
+                TheString.Append(Lines[i]);
+
+                TheStringAfterHeaders.Append(Lines[i]);
+            }
+
+
+            string AfterHeaders = TheStringAfterHeaders.ToString();
+            TheDataAfterHeaders = AfterHeaders.Length > 2 ? AfterHeaders.Substring(2) : "";
+
+            string URLCopy;
+            int SchemeEnd;
+
+            char[] TheQuest = new char[1];
+            TheQuest[0] = Convert.ToChar("?");
+            URLCopy = URL.Split(TheQuest)[0];
+
+            SchemeEnd = URLCopy.IndexOf("://");
+
+            if (SchemeEnd > 0)
+            {
+                //This is a normal request with ://
+                URLCopy = URLCopy.Substring(SchemeEnd + 3);
+                if (URLCopy.IndexOf(":") > 0)
                 {
-                    StringBuilder TheString2 = new StringBuilder();
-                    for (i = InitialIndex; i < Lines.GetUpperBound(0); i++)
+                    Host = URLCopy.Split(Convert.ToChar(":"))[0];
+                    Port = ParsePort(URLCopy.Replace(Host + ":", "").Split(Convert.ToChar("/"))[0]);
+                }
+                else
+                {
+                    Host = URLCopy.Split("/"[0])[0];
+                    if (Method.Equals("CONNECT"))
                     {
-                       
-                            TheString.Append(Lines[i] + "\r\n");
-                            TheString2.Append(Lines[i] + "\r\n");
-                    }
-                      
-                    if (i <= Lines.GetUpperBound(0))
-                    {
-                        TheString.Append(Lines[i]);
-
-                        TheString2.Append(Lines[i]);
+                        Port = 443;
                     }
 
-
-                    string AfterHeaders = TheString2.ToString();
-                    TheDataAfterHeaders = AfterHeaders.Length > 2 ? AfterHeaders.Substring(2) : "";
-
-                    string test = URL;
+                    if (Proto.Equals("ftp"))
                     {
-                        {
-                            {
-
-                                string URLCopy;
-                                int i2;
-
-                                {
-                                    {
-                                        {
-                                            char[] TheQuest = new char[1];
-                                            TheQuest[0] = Convert.ToChar("?");
-                                            URLCopy = test.Split(TheQuest)[0];
-
-                                            i2 = URLCopy.IndexOf("://");
-
-                                            if (i2 > 0)
-                                            {
-                                                //This is a normal request with ://
-                                                URLCopy = URLCopy.Substring(i2 + 3);
-                                                if (URLCopy.IndexOf(":") > 0)
-                                                {
-                                                    Host = URLCopy.Split(Convert.ToChar(":"))[0];
-                                                    Port = ParsePort(URLCopy.Replace(Host + ":", "").Split(Convert.ToChar("/"))[0]);
-                                                }
-                                                else
-                                                {
-                                                    Host = URLCopy.Split("/"[0])[0];
-                                                    if (Method.Equals("CONNECT"))
-                                                    {
-                                                        Port = 443;
-                                                    }
-
-                                                    if (Proto.Equals("ftp"))
-                                                    {
-                                                        Port = 21;
-                                                    }
-
-
-                                                    if ((!Method.Equals("CONNECT")) && (!Proto.Equals("ftp")))
-                                                    {
-                                                        Port = 80;
-                                                    }
-                                                }
-                                            }
-                                            else
-                                            {
-                                                if (URLCopy.IndexOf(":") > 0)
-                                                {
-                                                    string[] TheParts = URLCopy.Split(Convert.ToChar(":"));
-                                                    Host = TheParts[0];
-                                                    Port = ParsePort(TheParts[1]);
-                                                }
-                                                else
-                                                {
-                                                    Host = URLCopy;
-                                                    if (Method.Equals("CONNECT"))
-                                                    {
-                                                        Port = 443;
-                                                    }
-
-                                                    if (Proto.Equals("ftp"))
-                                                    {
-                                                        Port = 21;
-                                                    }
-
-
-                                                    if ((!Method.Equals("CONNECT")) && (!Proto.Equals("ftp")))
-                                                    {
-                                                        Port = 80;
-                                                    }
-                                                }
-                                            }
-                                        }
-                                    }
-
-                                    //FTP
-                                    if (Proto.Equals("ftp"))
-                                    {
-                                        CommandsNeedToSentToFTP = new Queue<string>();
-                                        CommandsNeedToSentToFTP.Enqueue("USER anonymous" + "\r\n");
-                                        CommandsNeedToSentToFTP.Enqueue("PASS anonymous@ftpclient.example" + "\r\n");
-                                        CommandsNeedToSentToFTP.Enqueue("PASV" + "\r\n");
-                                    }
-                                }
-                            }
-                        }
+                        Port = 21;
                     }
 
+
+                    if ((!Method.Equals("CONNECT")) && (!Proto.Equals("ftp")))
+                    {
+                        Port = 80;
+                    }
+                }
+            }
+            else
+            {
+                if (URLCopy.IndexOf(":") > 0)
+                {
+                    string[] TheParts = URLCopy.Split(Convert.ToChar(":"));
+                    Host = TheParts[0];
+                    Port = ParsePort(TheParts[1]);
+                }
+                else
+                {
+                    Host = URLCopy;
+                    if (Method.Equals("CONNECT"))
+                    {
+                        Port = 443;
+                    }
+
+                    if (Proto.Equals("ftp"))
+                    {
+                        Port = 21;
+                    }
+
+
+                    if ((!Method.Equals("CONNECT")) && (!Proto.Equals("ftp")))
+                    {
+                        Port = 80;
+                    }
                 }
             }
 
+            //FTP
+            if (Proto.Equals("ftp"))
+            {
+                CommandsNeedToSentToFTP = new Queue<string>();
+                CommandsNeedToSentToFTP.Enqueue("USER anonymous" + "\r\n");
+                CommandsNeedToSentToFTP.Enqueue("PASS anonymous@ftpclient.example" + "\r\n");
+                CommandsNeedToSentToFTP.Enqueue("PASV" + "\r\n");
+            }
         }
         public string Headers
         {
