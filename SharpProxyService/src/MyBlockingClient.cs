@@ -767,8 +767,8 @@ namespace SharpProxyService
                     {
                         ServerSB.Append(Encode.GetString(ServerData, 0, DATA_SEND_SIZE));
                         string PSB = ServerSB.ToString();
-                        int TEST = PSB.IndexOf("\r\n530");
-                        if (TEST > 0)
+                        int NOT_LOGGED_IN = PSB.IndexOf("\r\n530");
+                        if (NOT_LOGGED_IN > 0)
                         {
                             
                             string S =
@@ -824,7 +824,7 @@ namespace SharpProxyService
                             ClientSocket.BeginSend(B, 0, B.Length, SocketFlags.None, new AsyncCallback(ClientSocket_OnDataSent), null);
                                    
                             CurrentRequest.CommandsNeedToSentToFTP = new Queue<string>();
-                            string FINAL = PSB.Substring(TEST + 5);
+                            string FINAL = PSB.Substring(NOT_LOGGED_IN + 5);
                             ServerSB = new StringBuilder(FINAL);
                         }
 
@@ -892,11 +892,11 @@ namespace SharpProxyService
                     BytesPerSecond = CurrentRequest.CurrentSpeedLimit;
                     if (BytesPerSecond > 0)
                     {
-                        var CURRENT_TIME2 = DateTime.Now - LastDataRecieveTime;
-                        int BUFFER_SENDED_TIME2 = (int)(CURRENT_TIME2.TotalSeconds * BytesPerSecond);
-                        if (DATA_SEND_SIZE > BUFFER_SENDED_TIME2)
+                        var ELAPSED_TIME = DateTime.Now - LastDataRecieveTime;
+                        int BYTES_ALLOWED = (int)(ELAPSED_TIME.TotalSeconds * BytesPerSecond);
+                        if (DATA_SEND_SIZE > BYTES_ALLOWED)
                         {
-                            int ms = Convert.ToInt32((DATA_SEND_SIZE - BUFFER_SENDED_TIME2) * 1000 / BytesPerSecond);
+                            int ms = Convert.ToInt32((DATA_SEND_SIZE - BYTES_ALLOWED) * 1000 / BytesPerSecond);
                             Thread.Sleep(ms);
                         }
                         LastDataRecieveTime = DateTime.Now;
@@ -1044,18 +1044,16 @@ namespace SharpProxyService
                     ClientSocket.BeginSend(FtpData, 0, DATA_SEND_SIZE, SocketFlags.None, new AsyncCallback(ClientSocket_OnDataSent), null);
                     
                     BytesPerSecond = CurrentRequest.CurrentSpeedLimit;
+                    if (BytesPerSecond > 0)
                     {
-                        if (BytesPerSecond > 0)
+                        var ELAPSED_TIME = DateTime.Now - LastDataRecieveTime;
+                        int BYTES_ALLOWED = (int)(ELAPSED_TIME.TotalSeconds * BytesPerSecond);
+                        if (DATA_SEND_SIZE > BYTES_ALLOWED)
                         {
-                            var CURRENT_TIME2 = DateTime.Now - LastDataRecieveTime;
-                            int BUFFER_SENDED_TIME2 = (int)(CURRENT_TIME2.TotalSeconds * BytesPerSecond);
-                            if (DATA_SEND_SIZE > BUFFER_SENDED_TIME2)
-                            {
-                                int ms = Convert.ToInt32((DATA_SEND_SIZE - BUFFER_SENDED_TIME2) * 1000 / BytesPerSecond);
-                                Thread.Sleep(ms);
-                            }
-                            LastDataRecieveTime = DateTime.Now;
+                            int ms = Convert.ToInt32((DATA_SEND_SIZE - BYTES_ALLOWED) * 1000 / BytesPerSecond);
+                            Thread.Sleep(ms);
                         }
+                        LastDataRecieveTime = DateTime.Now;
                     }
 
                     FtpData = new byte[1024];
